@@ -74,7 +74,7 @@ namespace ImprovedMagicShield.Visuals
                 if (plugin.Metadata.GUID.IndexOf("subtleshield", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     string.Equals(plugin.Metadata.Name, "SubtleShield", StringComparison.OrdinalIgnoreCase))
                     return true;
-                if (string.Equals(plugin.Metadata.GUID, "Slikfoul.EffectsControl", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(plugin.Metadata.GUID, "Belbevel.EffectsControl", StringComparison.OrdinalIgnoreCase))
                 {
                     if (!plugin.Instance ||
                         !plugin.Instance.Config.TryGetEntry("1. General", "Enable mod", out ConfigEntry<bool> global) ||

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 var player = PlaceholderWorld.Create();
 var plugin = Chainloader.LoadPlugin<ImprovedMagicShield.Plugin>();
-Console.WriteLine("Settings: " + plugin.Config.ConfigFilePath);
+Console.WriteLine("Settings: " + System.IO.Path.GetRelativePath(Environment.CurrentDirectory, plugin.Config.ConfigFilePath));
 int shield = PlaceholderWorld.ShieldEffect.GetStableHashCode();
 EngineLoop.Run(0.5f);
 
@@ -19,33 +19,33 @@ var skeleton = PlaceholderWorld.Spawn("Skeleton_Friendly", new Vector3(0f, 0f, 5
 skeleton.RPC_Damage(0, new HitData { m_statusEffectHash = shield, m_skillLevel = 50f });
 var greyling = PlaceholderWorld.Spawn("Greyling", new Vector3(2f, 0f, 20f));
 greyling.RPC_Damage(0, new HitData { m_statusEffectHash = shield, m_skillLevel = 25f });
-Show(1f);
+Show(1f, "after a second");
 
 Step("2. The skeleton takes 40 damage, you take 60; a weaker recast (100) is refused, a stronger one (150) accepted.");
 skeleton.RPC_Damage(0, new HitData { m_damage = 40f });
 player.RPC_Damage(0, new HitData { m_damage = 60f });
-Show(0.5f);
+Show(0.5f, "after the damage");
 player.GetSEMan().AddStatusEffect(shield, true, 0, 25f);
-Show(0.5f);
+Show(0.5f, "after the weaker recast");
 player.GetSEMan().AddStatusEffect(shield, true, 0, 50f);
-Show(0.5f);
+Show(0.5f, "after the stronger recast");
 
 Step("3. Six quiet seconds pass; then the greyling is alerted and targets you.");
-Show(6f);
+Show(6f, "after six quiet seconds");
 greyling.GetBaseAI().SetAlerted(true);
-Show(0.5f);
+Show(0.5f, "after the greyling targets you");
 
 Step("4. The game quits.");
 UnityEngine.Object.Destroy(plugin.gameObject);
-Show(0.1f);
+Show(0.1f, "after the plugin's OnDestroy");
 
 static void Step(string text) => Console.WriteLine(Environment.NewLine + "== " + text);
 
 // Runs the seconds of frames, then reads the screen as the last frame left it.
-static void Show(float seconds)
+static void Show(float seconds, string when)
 {
     EngineLoop.Run(seconds);
-    Console.WriteLine($"-- after {seconds:0.#} s (game time {Time.time:0.0} s)");
+    Console.WriteLine($"-- {when} (game time {Time.time:0.0} s)");
     var objects = Resources.FindObjectsOfTypeAll<GameObject>().Where(o => o.scene.IsValid()).ToList();
     var bar = objects.FirstOrDefault(o => o.name == "ImprovedMagicShield.ResourceBar");
     if (bar == null || !bar.activeInHierarchy) Console.WriteLine("   shield bar: hidden");
@@ -63,10 +63,10 @@ static void Show(float seconds)
     foreach (var outline in objects.Where(o => o.name == "ImprovedMagicShield.HealthOutline" && o.activeInHierarchy))
         Console.WriteLine($"   health outline over {outline.transform.parent.parent.Find("Name").GetComponent<TMP_Text>().text}: " +
             $"length {((RectTransform)outline.transform.Find("Progress")).anchorMax.x:0%}");
-    foreach (var bubble in objects.Where(o => o.name == "ShieldBubble(Clone)"))
+    foreach (var bubble in objects.Where(o => o.name == "ShieldBubble(Clone)" && o.transform.parent == Player.m_localPlayer.transform))
     {
         var sphere = bubble.transform.Find("Sphere");
-        Console.WriteLine($"   bubble on {bubble.transform.parent.GetComponent<Character>().m_name}: colour " +
+        Console.WriteLine($"   your shield bubble: colour " +
             $"{sphere.GetComponent<MeshRenderer>().sharedMaterials[0].GetColor("_Color")}, light " +
             $"{bubble.GetComponent<Light>().intensity:0.##}, width {sphere.GetComponent<MeshFilter>().sharedMesh.bounds.size.x:0.##}");
     }

@@ -125,18 +125,15 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
-            SpriteMeshType meshType, Vector4 border) => new Sprite { texture = texture, rect = rect, border = border };
+            SpriteMeshType meshType, Vector4 border) => new Sprite { texture = texture };
     }
 
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }

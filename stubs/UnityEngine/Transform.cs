@@ -28,8 +28,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             var world = position;

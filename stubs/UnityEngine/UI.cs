@@ -20,7 +20,7 @@ namespace UnityEngine
         public bool interactable = true, blocksRaycasts = true;
     }
 
-    public enum EventType { Layout = 8, Repaint = 7 }
+    public enum EventType { Repaint = 7 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
     public enum FontStyle { Normal, Bold }
 

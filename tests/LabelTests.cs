@@ -18,12 +18,7 @@ public class LabelTests
 
     static string[] Drawn() => GUI.drawn.Select(l => l.text).ToArray();
 
-    static Session Shown()
-    {
-        var session = new Session();
-        session.Display("Show remaining protection");
-        return session;
-    }
+    static Session Shown() => new Session("Show remaining protection");
 
     [Fact]
     public void OwnedFriendlySkeletonShowsNativeLabelAboveItsNameThatFollowsDamage()

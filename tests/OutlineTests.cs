@@ -15,12 +15,7 @@ public class OutlineTests
 
     static Sprite Rim(string name) => Outline(name).GetComponentsInChildren<Image>().Single(i => i.name == "Rim").sprite;
 
-    static Session Outlines()
-    {
-        var session = new Session();
-        session.Display("Show shield health outline");
-        return session;
-    }
+    static Session Outlines() => new Session("Show shield health outline");
 
     [Fact]
     public void ShieldedSkeletonGetsAnOutlineAsLongAsItsRemainingShare()

@@ -19,13 +19,15 @@ sealed class Session : IDisposable
     public readonly Player Player;
     public readonly Plugin Plugin;
 
-    public Session(bool load = true)
+    // The displays named are turned on, as a player would in the config file.
+    public Session(params string[] displays)
     {
         if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
         Console.SetOut(Log);
         Player = PlaceholderWorld.Create();
         Chainloader.PluginInfos.Clear();
-        if (load) Plugin = Chainloader.LoadPlugin<Plugin>();
+        Plugin = Chainloader.LoadPlugin<Plugin>();
+        foreach (var display in displays) Display(display);
     }
 
     public void Set<T>(string section, string key, T value)

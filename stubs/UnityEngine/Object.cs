@@ -42,19 +42,14 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             if (original is GameObject gameObject) return (T)(Object)GameObject.CloneRoot(gameObject, null, true);
-            if (original is Component component) return (T)(Object)GameObject.CloneRoot(component.gameObject, null, true).GetComponent(component.GetType());
             var copy = (T)original.Copy();
             copy.name = original.name + "(Clone)";
             copy.OnCopied();
             return copy;
         }
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            var gameObject = original as GameObject ?? ((Component)(Object)original).gameObject;
-            var copy = GameObject.CloneRoot(gameObject, parent, worldPositionStays);
-            return original is GameObject ? (T)(Object)copy : (T)(Object)copy.GetComponent(original.GetType());
-        }
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays) =>
+            GameObject.CloneRoot(original, parent, worldPositionStays);
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {

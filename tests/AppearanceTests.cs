@@ -96,7 +96,9 @@ public class AppearanceTests
         body.transform.SetParent(creature.transform, false);
         body.AddComponent<Character>();
         Effect(session);
-        // A shield missing from the database: its lists are learned when it is set up.
+        // A shield missing from the database: its lists are learned when it is set up, and a
+        // catalog rebuild due in the same frame keeps them.
+        ObjectDB.instance.CopyOtherDB(ObjectDB.instance);
         session.Player.GetSEMan().AddStatusEffect(ShieldWith(ward, piece, creature));
         ZNetScene.instance.m_prefabs.Add(ward);
         PlaceholderWorld.Spawn("Ward", Vector3.one);

@@ -15,6 +15,7 @@ namespace ImprovedMagicShield.Visuals
         internal readonly ShieldVisualCatalog Catalog = new ShieldVisualCatalog();
         private readonly HashSet<GameObject> pending = new HashSet<GameObject>();
         private readonly HashSet<GameObject> pendingNetwork = new HashSet<GameObject>();
+        private readonly HashSet<SE_Shield> pendingShields = new HashSet<SE_Shield>();
         private readonly Dictionary<GameObject, VisualState> active = new Dictionary<GameObject, VisualState>();
         private readonly List<GameObject> expired = new List<GameObject>();
         private readonly VisualSettings settings;
@@ -42,8 +43,14 @@ namespace ImprovedMagicShield.Visuals
 
         /// <summary>
         /// Runs from the SE_Shield.Setup prefix, so lists are known before the first effect spawns.
+        /// During a pending rebuild the shield is also held, so Tick registers it again after
+        /// clearing the catalog.
         /// </summary>
-        internal void Register(SE_Shield shield) => Catalog.Register(shield);
+        internal void Register(SE_Shield shield)
+        {
+            Catalog.Register(shield);
+            if (rebuild) pendingShields.Add(shield);
+        }
 
         internal void Observe(GameObject root)
         {
@@ -103,6 +110,9 @@ namespace ImprovedMagicShield.Visuals
                             if (status is SE_Shield shield)
                                 Catalog.Register(shield);
                     }
+                    foreach (SE_Shield shield in pendingShields)
+                        Catalog.Register(shield);
+                    pendingShields.Clear();
                     rebuild = false;
                 }
                 // This must run after the catalog rebuild above, because held network roots are
@@ -185,6 +195,7 @@ namespace ImprovedMagicShield.Visuals
         {
             Restore();
             pendingNetwork.Clear();
+            pendingShields.Clear();
             Catalog.Clear();
             if (Instance == this) Instance = null;
         }

@@ -390,16 +390,16 @@ namespace ImprovedMagicShield
                 throw new InvalidOperationException("Unexpected control flow inside the shield refresh block.");
             // The first matched instruction already loads the effect local; cloning it keeps the
             // exact LocalBuilder operand for both the load and the later store.
-            var templateCallee = code[index];
+            var effectLoad = code[index];
             code.RemoveRange(index, 8); // effect, ResetTime, effect, hit, itemLevel, hit, skillLevel, SetLevel
             code.InsertRange(index, new[]
             {
                 // RefreshFromHit(effect, hit) replaces the effect local with its result.
-                new CodeInstruction(templateCallee),
+                new CodeInstruction(effectLoad),
                 new CodeInstruction(OpCodes.Ldarg_2),                 // hit
                 new CodeInstruction(OpCodes.Call, typeof(ShieldRefresh).GetMethod(
                     "RefreshFromHit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)),
-                new CodeInstruction(OpCodes.Stloc_S, templateCallee.operand)
+                new CodeInstruction(OpCodes.Stloc_S, effectLoad.operand)
             });
             return code;
         }
@@ -492,11 +492,11 @@ namespace ImprovedMagicShield
         void Create(Hud hud)
         {
             // Clone the closest common ancestor of the Eitr bars and text.
-            var root2 = hud.m_eitrBarFast.transform; Transform deepest = null;
+            var ancestor = hud.m_eitrBarFast.transform; Transform deepest = null;
             // Walks up from the fast bar to the first ancestor that also contains the slow bar and
             // text, the smallest subtree that holds all three.
-            for (; root2 != null; root2 = root2.parent)
-                if (hud.m_eitrBarSlow.transform.IsChildOf(root2) && hud.m_eitrText.transform.IsChildOf(root2)) { deepest = root2; break; }
+            for (; ancestor != null; ancestor = ancestor.parent)
+                if (hud.m_eitrBarSlow.transform.IsChildOf(ancestor) && hud.m_eitrText.transform.IsChildOf(ancestor)) { deepest = ancestor; break; }
             if (deepest == null || !deepest.IsChildOf(hud.m_eitrBarRoot.transform))
                 throw new InvalidOperationException("Eitr resource visuals no longer share an expected subtree.");
             var go = new GameObject("ImprovedMagicShield.ResourceBar", typeof(RectTransform));

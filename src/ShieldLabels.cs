@@ -255,8 +255,8 @@ internal sealed class ShieldLabels
             }
             if ((show || showOutline) && remaining > 0f && character != Player.m_localPlayer)
             {
-                if (!existing.TryGetValue(character, out Label anchor)) anchor = new Label { Character = character };
-                labels.Add(anchor);
+                if (!existing.TryGetValue(character, out Label label)) label = new Label { Character = character };
+                labels.Add(label);
                 existing.Remove(character);
             }
         }
@@ -351,49 +351,49 @@ internal sealed class ShieldLabels
         }
         preparedFrame = Time.frameCount;
         preparedCamera = camera;
-        foreach (Label anchor in labels)
+        foreach (Label label in labels)
         {
-            if (!TryProtection(anchor.Character, out float protectionRemaining)) { anchor.Hide(); continue; }
-            Vector3 topPoint = anchor.Character.GetTopPoint() + Vector3.up * 0.3f;
+            if (!TryProtection(label.Character, out float protectionRemaining)) { label.Hide(); continue; }
+            Vector3 topPoint = label.Character.GetTopPoint() + Vector3.up * 0.3f;
             // Characters beyond 60 m are hidden. The squared distance avoids a square root.
             if ((topPoint - camera.transform.position).sqrMagnitude > 60f * 60f)
             {
-                anchor.Hide();
+                label.Hide();
                 continue;
             }
             Vector3 position = Utils.WorldToScreenPointScaled(camera, topPoint);
             // z <= 0 means the point is behind the camera.
             if (position.z <= 0 || position.x < 0 || position.x > Screen.width || position.y < 0 || position.y > Screen.height)
             {
-                anchor.Hide();
+                label.Hide();
                 continue;
             }
-            if (showOutline) anchor.Outline.Render(anchor.Anchor.VisibleHealth(anchor.Character),
-                ProtectionFraction(anchor.Character, protectionRemaining));
-            else anchor.Outline.Hide();
-            if (!show || !TryDisplay(anchor.Character, out float remaining, out float alpha) || alpha <= 0f) { anchor.Anchor.Hide(); continue; }
+            if (showOutline) label.Outline.Render(label.Anchor.VisibleHealth(label.Character),
+                ProtectionFraction(label.Character, protectionRemaining));
+            else label.Outline.Hide();
+            if (!show || !TryDisplay(label.Character, out float remaining, out float alpha) || alpha <= 0f) { label.Anchor.Hide(); continue; }
 
             float gap = 8f;
             // Players and "Skeleton_Friendly" objects get the label above the name. Everyone else
             // gets it below name and health.
-            bool upperName = anchor.Character is Player || anchor.Character.gameObject.name.StartsWith("Skeleton_Friendly", StringComparison.Ordinal);
-            if (anchor.Anchor.TryRender(anchor.Character, upperName, remaining, scale, verticalOffset))
+            bool upperName = label.Character is Player || label.Character.gameObject.name.StartsWith("Skeleton_Friendly", StringComparison.Ordinal);
+            if (label.Anchor.TryRender(label.Character, upperName, remaining, scale, verticalOffset))
             {
-                anchor.Anchor.SetAlpha(alpha);
+                label.Anchor.SetAlpha(alpha);
                 continue;
             }
             // Once a TMP label has been cloned for this anchor, a failed render leaves it hidden
             // instead of falling back to IMGUI.
-            if (anchor.Anchor.HasNativeLabel) continue;
+            if (label.Anchor.HasNativeLabel) continue;
             float uiScale = 1f;
             Vector2 edge;
-            if (upperName ? anchor.Anchor.TryUpperNameEdge(anchor.Character, out edge, out uiScale)
-                : anchor.Anchor.TryLowerEdge(anchor.Character, out edge, out uiScale))
+            if (upperName ? label.Anchor.TryUpperNameEdge(label.Character, out edge, out uiScale)
+                : label.Anchor.TryLowerEdge(label.Character, out edge, out uiScale))
             {
                 // HUD edges are in canvas pixels, so the gap grows with the canvas scale.
                 position.x = edge.x; position.y = edge.y; gap = 4f * uiScale;
             }
-            frameLabels.Add(new ScreenLabel { Label = anchor, Position = position, Gap = gap, UiScale = uiScale, AboveName = upperName });
+            frameLabels.Add(new ScreenLabel { Label = label, Position = position, Gap = gap, UiScale = uiScale, AboveName = upperName });
         }
     }
 

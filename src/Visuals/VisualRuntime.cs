@@ -236,25 +236,25 @@ namespace ImprovedMagicShield.Visuals
                     candidates = new List<NativeParticle>();
                     live.Add(particle.randomSeed, candidates);
                 }
-                NativeParticle value = null;
+                NativeParticle record = null;
                 float closest = float.MaxValue;
                 foreach (NativeParticle candidate in candidates)
                 {
                     float delta = candidate.Remaining - particle.remainingLifetime;
                     if (candidate.Ticket != ticket && candidate.Lifetime == particle.startLifetime &&
                         delta >= -0.0001f && delta < closest)
-                    { value = candidate; closest = delta; }
+                    { record = candidate; closest = delta; }
                 }
-                if (value == null)
+                if (record == null)
                 {
                     // An unmatched particle is treated as new, and its current values are taken as
                     // native.
-                    value = new NativeParticle { Color = particle.startColor, Size = particle.startSize3D, Lifetime = particle.startLifetime };
-                    candidates.Add(value);
+                    record = new NativeParticle { Color = particle.startColor, Size = particle.startSize3D, Lifetime = particle.startLifetime };
+                    candidates.Add(record);
                 }
-                value.Ticket = ticket;
-                value.Remaining = particle.remainingLifetime;
-                Color color = value.Color;
+                record.Ticket = ticket;
+                record.Remaining = particle.remainingLifetime;
+                Color color = record.Color;
                 if (options.TintEnabled)
                 {
                     color.r = options.Tint.r;
@@ -266,7 +266,7 @@ namespace ImprovedMagicShield.Visuals
                 color.b *= options.Glow;
                 color.a *= options.Opacity;
                 particle.startColor = color;
-                particle.startSize3D = value.Size * options.Size;
+                particle.startSize3D = record.Size * options.Size;
                 buffer[i] = particle;
             }
             system.SetParticles(buffer, count);

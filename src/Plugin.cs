@@ -65,7 +65,7 @@ namespace ImprovedMagicShield
                 // Set last so IsEnabled stays false until patching, labels and HUD all exist;
                 // every hook and display checks it.
                 hooksReady = true;
-                Logger.LogInfo("Improved Magic Shield 1.2.2 loaded. Shield refreshes compare new full protection with current remaining protection.");
+                Logger.LogInfo("Improved Magic Shield " + PluginVersion + " loaded. Shield refreshes compare new full protection with current remaining protection.");
             }
             catch (Exception exception)
             {
@@ -224,7 +224,7 @@ namespace ImprovedMagicShield
             state.Age = age;
             state.Protection = remaining;
             state.SeenThreat = state.Threat;
-            return (float)Math.Max(0.0, age - state.ActivityAge);
+            return Math.Max(0f, age - state.ActivityAge);
         }
 
         /// <summary>
@@ -471,7 +471,6 @@ namespace ImprovedMagicShield
             visibility.alpha = HudPolicy.Alpha(ShieldActivity.QuietTime(player, shield, remaining));
             // Deactivated when fully faded so the invisible clone costs no layout or rendering.
             root.gameObject.SetActive(visibility.alpha > 0f);
-            var value = HudPolicy.Text(remaining, capacity);
             // Lower desired protection per segment lengthens the complete bar.
             var width = HudPolicy.Width(capacity, protectionPerSegment);
             root.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, width + BorderWidth);
@@ -479,7 +478,7 @@ namespace ImprovedMagicShield
             var textWidth = text.GetPreferredValues(HudPolicy.Text(capacity, capacity)).x + 8f;
             text.rectTransform.SetSizeWithCurrentAnchors(
                 RectTransform.Axis.Horizontal, Mathf.Max(width, textWidth));
-            text.text = value;
+            text.text = HudPolicy.Text(remaining, capacity);
             var fill = HudPolicy.Fraction(remaining, capacity);
             // Values are normalized to 0–1 so the clone's native max does not affect the fill.
             fast.SetMaxValue(1f); slow.SetMaxValue(1f);

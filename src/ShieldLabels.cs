@@ -67,8 +67,7 @@ internal sealed class ShieldLabelAnchor
         // 150 gives 30 with a box 60 high.
         float fontSize = 20f * Mathf.Clamp(scale, 50, 300) / 100f, height = fontSize * 2f;
         label.fontSize = fontSize;
-        string text = DisplayPolicy.WholeProtection(remaining).ToString();
-        label.text = text;
+        label.text = DisplayPolicy.WholeProtection(remaining).ToString();
         RectTransform rect = label.rectTransform;
         Vector2 center = new Vector2(0.5f, 0.5f); rect.pivot = center; rect.anchorMax = rect.anchorMin = center;
         rect.localScale = Vector3.one; rect.localRotation = Quaternion.identity;

@@ -22,12 +22,12 @@ namespace ImprovedMagicShield.Visuals
         public static VisualOptions Original() => new VisualOptions();
     }
 
+    public enum EffectStage { Shield }
+
     /// <summary>
     /// Captures originals for every particle system, light, renderer and readable mesh under a
     /// root. Dispose puts them back once, and later calls do nothing.
     /// </summary>
-    public enum EffectStage { Shield }
-
     public sealed class VisualState : IDisposable
     {
         public readonly EffectStage Stage;

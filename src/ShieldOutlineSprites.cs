@@ -11,7 +11,6 @@ internal static class ShieldOutlineSprites
 {
     private sealed class Pair { internal Sprite Rim, Glow; internal int Users; }
     private static readonly Dictionary<int, Pair> cache = new Dictionary<int, Pair>();
-    private static int users;
     private const int Size = 64;
 
     internal static int Acquire(float height, out Sprite rimSprite, out Sprite glowSprite)
@@ -21,7 +20,7 @@ internal static class ShieldOutlineSprites
         int key = Mathf.RoundToInt(height * 100f);
         if (!cache.TryGetValue(key, out Pair pair)) cache.Add(key, pair = new Pair {
             Rim = Create("Rim", height, 3f, false), Glow = Create("Glow", height, 5f, true) });
-        pair.Users++; users++;
+        pair.Users++;
         rimSprite = pair.Rim; glowSprite = pair.Glow;
         return key;
     }
@@ -59,7 +58,6 @@ internal static class ShieldOutlineSprites
     {
         if (!cache.TryGetValue(key, out Pair pair)) return;
         // A key that isn't cached is ignored and doesn't change the counts.
-        users--;
         if (--pair.Users != 0) return;
         // The textures are created here too, so they are destroyed with the sprites.
         UnityEngine.Object.Destroy(pair.Rim.texture); UnityEngine.Object.Destroy(pair.Glow.texture);
